@@ -15,7 +15,10 @@ function Find-HelperUserFolder
         if (Test-Path -LiteralPath (Join-Path $folder 'Options.ini') -PathType Leaf) { return $folder }
         $folder = [IO.Path]::GetDirectoryName($folder)
     }
-    $folder = Join-Path (Join-Path ([Environment]::GetFolderPath('MyDocuments')) 'Electronic Arts') 'The Sims 4'
+    # Documents is empty where the system has no such folder.
+    $documents = [Environment]::GetFolderPath('MyDocuments')
+    if (-not $documents) { return }
+    $folder = Join-Path (Join-Path $documents 'Electronic Arts') 'The Sims 4'
     if (Test-Path -LiteralPath (Join-Path $folder 'Options.ini') -PathType Leaf) { return $folder }
 }
 
