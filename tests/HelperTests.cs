@@ -35,7 +35,7 @@ public class HelperTests : IDisposable
     {
         using (process)
         {
-            if (!process.WaitForExit(60000)) { process.Kill(); Assert.True(false, "timed out"); }
+            if (!process.WaitForExit(60000)) { process.Kill(); Assert.Fail("timed out"); }
             return process.ExitCode;
         }
     }
@@ -86,7 +86,7 @@ public class HelperTests : IDisposable
     {
         using (HelperBackend backend = new HelperBackend())
         {
-            System.Management.Automation.PSObject status = backend.Status(Folder("user", options));
+            System.Management.Automation.PSObject status = backend.Status(Folder("Bob's folder", options));
             Assert.Equal(enabled, status.Properties["ModsEnabled"].Value);
             Assert.Equal(hidden, status.Properties["StartupModListHidden"].Value);
         }
@@ -112,23 +112,17 @@ public class HelperTests : IDisposable
         }
     }
 
-    [Fact]
-    public void WindowShowsTheFolderStatus()
+    [Theory]
+    [InlineData(ModsOff, "Script mods are off.", true)]
+    [InlineData(null, "Choose your Sims folder to continue.", false)]
+    public void WindowShowsTheFolderStatus(string options, string text, bool enabled)
     {
         using (HelperBackend backend = new HelperBackend())
+        using (HelperWindow window = new HelperWindow(backend, Folder("user", options)))
         {
-            using (HelperWindow window = new HelperWindow(backend, Folder("off", ModsOff)))
-            {
-                TableLayoutPanel layout = (TableLayoutPanel)window.Controls[0];
-                Assert.Equal("Script mods are off.", layout.GetControlFromPosition(0, 2).Text);
-                Assert.True(layout.GetControlFromPosition(0, 3).Enabled);
-            }
-            using (HelperWindow window = new HelperWindow(backend, Folder("none", null)))
-            {
-                TableLayoutPanel layout = (TableLayoutPanel)window.Controls[0];
-                Assert.Equal("Choose your Sims folder to continue.", layout.GetControlFromPosition(0, 2).Text);
-                Assert.False(layout.GetControlFromPosition(0, 3).Enabled);
-            }
+            TableLayoutPanel layout = (TableLayoutPanel)window.Controls[0];
+            Assert.Equal(text, layout.GetControlFromPosition(0, 2).Text);
+            Assert.Equal(enabled, layout.GetControlFromPosition(0, 3).Enabled);
         }
     }
 
