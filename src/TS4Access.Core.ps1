@@ -5,6 +5,12 @@
 $HelperSection = '^\s*\[(.+)\]\s*$'
 $HelperValue = '^(\s*([^=]+?)\s*=\s*)(.*?)\s*$'
 
+function Test-HelperOptions
+{
+    param([string]$Folder)
+    $Folder -and (Test-Path -LiteralPath (Join-Path $Folder 'Options.ini') -PathType Leaf)
+}
+
 function Find-HelperUserFolder
 {
     param([string]$StartFolder)
@@ -12,20 +18,20 @@ function Find-HelperUserFolder
     $folder = $StartFolder
     while ($folder)
     {
-        if (Test-Path -LiteralPath (Join-Path $folder 'Options.ini') -PathType Leaf) { return $folder }
+        if (Test-HelperOptions $folder) { return $folder }
         $folder = [IO.Path]::GetDirectoryName($folder)
     }
     # Documents is empty where the system has no such folder.
     $documents = [Environment]::GetFolderPath('MyDocuments')
     if (-not $documents) { return }
     $folder = Join-Path (Join-Path $documents 'Electronic Arts') 'The Sims 4'
-    if (Test-Path -LiteralPath (Join-Path $folder 'Options.ini') -PathType Leaf) { return $folder }
+    if (Test-HelperOptions $folder) { return $folder }
 }
 
 function Get-HelperStatus
 {
     param([string]$UserFolder)
-    $found = $UserFolder -and (Test-Path -LiteralPath (Join-Path $UserFolder 'Options.ini') -PathType Leaf)
+    $found = Test-HelperOptions $UserFolder
     $message = ''; $options = @{}
     if ($found)
     {
@@ -51,7 +57,7 @@ function Get-HelperStatus
 function Enable-HelperMods
 {
     param([string]$UserFolder)
-    if (-not $UserFolder -or -not (Test-Path -LiteralPath (Join-Path $UserFolder 'Options.ini') -PathType Leaf))
+    if (-not (Test-HelperOptions $UserFolder))
     {
         throw "Options.ini was not found in the folder '$UserFolder'. Choose your Sims folder first."
     }
